@@ -63,6 +63,8 @@ namespace Zimu
         /// </summary>
         public void startDanmu()
         {
+            isStart = true;
+            startShow();
         }
 
         /// <summary>
@@ -247,7 +249,7 @@ namespace Zimu
         //错误消息
         public void error(string message)
         {
-            
+            writeLog(message);
         }
 
         /// <summary>
@@ -260,7 +262,7 @@ namespace Zimu
             {
                 System.IO.Directory.CreateDirectory(Encrypt.TEXT("log"));
             }
-            System.IO.File.AppendAllText(Encrypt.TEXT("log\\data.txt"), str + Encrypt.TEXT("\r\n"), Encoding.Default);
+            System.IO.File.AppendAllText(Encrypt.TEXT("log/data.txt"), str + Encrypt.TEXT("\r\n"), Encoding.Default);
         }
 
         /// <summary>
