@@ -19,7 +19,7 @@ namespace Zimu
 
         public static Random random = new Random();
         //显示list
-        public static ArrayList list = new ArrayList();
+        public static ArrayList list = ArrayList.Synchronized(new ArrayList());
         //new Line Flag
         public static string newLineFlag = Encrypt.TEXT("[end]");
         //keywords
@@ -290,8 +290,9 @@ namespace Zimu
         private void showCore()
         {
             // The loop checks isRunning and rests ten times 20 ms between passes, so a pass runs
-            // about every 200 ms and a stop takes effect within about 20 ms.
-            while (isRunning)
+            // about every 200 ms and a stop takes effect within about 20 ms. A loop whose thread a
+            // later startShow has replaced ends as well.
+            while (isRunning && showThread == Thread.CurrentThread)
             {
                 try
                 {

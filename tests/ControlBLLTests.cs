@@ -67,6 +67,17 @@ namespace Zimu.Tests
             Setting.lines = 1;
             control.append("klmnopqrstuvw[end]");
             Assert.Equal("klmnopqrst", waitFor("klmnopqrst", 2));
+            // Appends while the display thread drops older lines leave the list whole, so the
+            // newest line shows.
+            for (int n = 1; n <= 100000; n++)
+            {
+                control.append(n + "[end]");
+                if (n % 50 == 0)
+                {
+                    Thread.Sleep(1);
+                }
+            }
+            Assert.Equal("100000", waitFor("100000", 2));
         }
 
         [Fact]
