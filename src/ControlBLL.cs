@@ -215,9 +215,9 @@ namespace Zimu
             }
             // Queuing a line resets the idle timer used by showCore.
             lastShowTimestamp = Common.GetTimeStamp();
-            Data _Data = new Data();
-            _Data.thankString = s;
-            list.Add(_Data);
+            Data data = new Data();
+            data.thankString = s;
+            list.Add(data);
         }
         private void SetText2(string text)
         {
