@@ -132,8 +132,7 @@ namespace Zimu
                         while (lineString.Length > Setting.lineSize)
                         {
                             i ++;
-                            string tempString = lineString.Substring(0, Setting.lineSize);
-                            addInfo2List(tempString);
+                            addInfo2List(lineString.Substring(0, Setting.lineSize));
                             lineString = lineString.Substring(Setting.lineSize);
                             if (i > 100)
                             {
@@ -164,8 +163,7 @@ namespace Zimu
                         while (lineString.Length > Setting.lineSize)
                         {
                             i++;
-                            string tempString = lineString.Substring(0, Setting.lineSize);
-                            addInfo2List(tempString);
+                            addInfo2List(lineString.Substring(0, Setting.lineSize));
                             lineString = lineString.Substring(Setting.lineSize);
                             if (i > 100)
                             {
@@ -395,8 +393,7 @@ namespace Zimu
 
         public static string getRandomThanksString(string s, string defaultS)
         {
-            string all = s;
-            all = all.Trim();
+            string all = s.Trim();
             // Lines are split on '\n', and blank lines are skipped, so each non-empty line is one
             // candidate. A picked line has its placeholder turned into CRLF. When there are no
             // candidates, defaultS is returned.
